@@ -245,19 +245,9 @@ namespace Portables.Collections
 
         public bool Remove(TItem item)
         {
-            var key = _keyFactory(item);
-            // The key is taken from the given item, but the list removal uses item equality; an
-            // item that shares a key with a stored item but is not equal to it drops the
-            // dictionary entry without leaving the list.
-            if (_itemsLookup.Remove(key))
-            {
-                var removeIndex = _items.IndexOf(item);
-                _items.Remove(item);
-                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, item, removeIndex));
-                return true;
-            }
-
-            return false;
+            // Found by item equality, as Contains does; the key is taken from the stored item.
+            var removeIndex = _items.IndexOf(item);
+            return removeIndex >= 0 && RemoveKey(_keyFactory(_items[removeIndex]));
         }
 
         public bool RemoveKey(TKey key)
@@ -338,9 +328,8 @@ namespace Portables.Collections
                 throw new InvalidOperationException("Duplicate key");
             }
 
-            // Abs of a hit is its index and Abs of a miss is the insertion point plus one, so for
-            // an item that belongs at position 2 the check compares 3 with the index.
-            if (_sortComparer != null && Math.Abs(_items.BinarySearch(value, _sortComparer)) != index)
+            // The new item must sort between its neighbours at index - 1 and index + 1.
+            if (_sortComparer != null && ((index > 0 && _sortComparer.Compare(_items[index - 1], value) > 0) || (index < _items.Count - 1 && _sortComparer.Compare(value, _items[index + 1]) > 0)))
             {
                 throw new InvalidOperationException("Unable to insert element at specified index because SortComparer is not null and the new item belongs at a different sort position.");
             }
@@ -439,12 +428,12 @@ namespace Portables.Collections
 
         void IList.Remove(object value)
         {
-            _items.Remove((TItem)value);
+            Remove((TItem)value);
         }
 
         void IList.RemoveAt(int index)
         {
-            _items.RemoveAt(index);
+            RemoveKey(_keyFactory(_items[index]));
         }
         #endregion
 
