@@ -168,14 +168,13 @@ namespace Portables.Collections
         {
             foreach (var item in removed.OfType<TItem>())
             {
-                // Items the filter excluded are not in the view; the Remove event is still raised
-                // for them, with index -1.
+                // Items the filter excluded are not in the view and raise nothing.
                 var indexOfItem = _items.IndexOf(item);
                 if (indexOfItem >= 0)
                 {
                     _items.RemoveAt(indexOfItem);
+                    OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, item, indexOfItem));
                 }
-                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, item, indexOfItem));
             }
         }
 
@@ -191,21 +190,24 @@ namespace Portables.Collections
 	                var newItem = (TItem) newItems[i];
 	                var oldItem = (TItem) oldItems[i];
 	                var indexOfOldItem = _items.IndexOf(oldItem);
-	                // The replacement is written into the old item's slot without sorting again,
-	                // so a new item whose sort key changed may leave the view out of order.
+	                // The replacement is written into the old item's slot only where it sorts between
+	                // the neighbours there; elsewhere the old item is removed and the new one added.
 	                var shouldReplace = _filter(newItem);
 	                
-	                if ((indexOfOldItem >= 0) && (shouldReplace))
+	                if ((indexOfOldItem >= 0) && (shouldReplace)
+	                    && (indexOfOldItem == 0 || _sorter.Compare(_items[indexOfOldItem - 1], newItem) <= 0)
+	                    && (indexOfOldItem == _items.Count - 1 || _sorter.Compare(newItem, _items[indexOfOldItem + 1]) <= 0))
 	                {
 	                    _items[indexOfOldItem] = newItem;
 	                    OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, newItem, oldItem, indexOfOldItem));
+	                    continue;
 	                }
-	                else if(indexOfOldItem >= 0)
+	                if(indexOfOldItem >= 0)
 	                {
 	                    _items.RemoveAt(indexOfOldItem);
                         OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, oldItem, indexOfOldItem));
 	                }
-                    else if (shouldReplace)
+                    if (shouldReplace)
                     {
                         var insertedAt = Add(newItem);
                         OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, newItem, insertedAt));
