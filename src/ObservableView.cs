@@ -365,12 +365,16 @@ namespace Portables.Collections
 
         void IList.Remove(object value)
         {
-            _items.Remove((TItem) value);
+            // Removes go to the source, whose Remove event takes the item out of the view.
+            if (_items.Contains((TItem) value))
+            {
+                _source.Remove((TItem) value);
+            }
         }
 
         void IList.RemoveAt(int index)
         {
-            _items.RemoveAt(index);
+            _source.Remove(_items[index]);
         }
         #endregion
 

@@ -122,7 +122,11 @@ namespace Portables.Collections.Tests
 
             list.Clear();
             Assert.Equal(new[] { "c", "m", "z" }, Names());
-            Assert.Equal(1, counts);
+            list.Remove(c);
+            list.RemoveAt(0);
+            Assert.Equal(new[] { "z" }, Names());
+            Assert.False(_source.ContainsKey(4) || _source.ContainsKey(1));
+            Assert.Equal(3, counts);
         }
     }
 }
