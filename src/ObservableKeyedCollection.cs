@@ -83,9 +83,9 @@ namespace Portables.Collections
         {
             // An existing key is replaced in place at the old item's index, so with a sort
             // comparer SetItem will throw if the new item sorts to a different position.
-            var oldKey = _keyFactory(item);
+            var key = _keyFactory(item);
             TItem oldItem;
-            if (_itemsLookup.TryGetValue(oldKey, out oldItem))
+            if (_itemsLookup.TryGetValue(key, out oldItem))
             {
                 SetItem(_items.IndexOf(oldItem), item);
             }
@@ -280,8 +280,8 @@ namespace Portables.Collections
         /// </summary>
         protected void InsertSorted(TItem item)
         {
-            var insetKey = _keyFactory(item);
-            if (_itemsLookup.ContainsKey(insetKey))
+            var newKey = _keyFactory(item);
+            if (_itemsLookup.ContainsKey(newKey))
             {
                 throw new InvalidOperationException("Duplicate key");
             }
@@ -298,7 +298,7 @@ namespace Portables.Collections
                 }
 
                 _items.Insert(insertAt, item);
-                _itemsLookup.Add(insetKey, item);
+                _itemsLookup.Add(newKey, item);
                 OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, insertAt));
             }
         }
