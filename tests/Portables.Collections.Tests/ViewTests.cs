@@ -122,6 +122,7 @@ namespace Portables.Collections.Tests
 
             list.Clear();
             Assert.Equal(new[] { "c", "m", "z" }, Names());
+            Assert.Equal(1, counts);
             list.Remove(c);
             list.RemoveAt(0);
             Assert.Equal(new[] { "z" }, Names());
